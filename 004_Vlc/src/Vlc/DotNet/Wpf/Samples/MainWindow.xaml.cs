@@ -7,21 +7,17 @@ using System.Runtime.InteropServices;
 using MiracastLib;
 using System.Threading;
 using ZaldaRen.Control;
-using ZaldaRen.Tools;
 using Microsoft.Win32;
 using System.Windows.Threading;
-using WFDBroadcast;
+using static Vlc.DotNet.Wpf.Samples.WFDBroadcast;
 using System.Net;
 using System.Windows.Media.TextFormatting;
-using WFDChangeMessage.Change;
-using RTSPCommunication;
+using static Vlc.DotNet.Wpf.Samples.RTSPCommunication;
 using static MiracastLib.Class1;
 using System.Windows.Interop;
 using System.Security.Cryptography;
 using System.Security.Policy;
 using MatrixAdminController;
-
-using Multi_Language;
 
 namespace Vlc.DotNet.Wpf.Samples
 {
@@ -71,12 +67,12 @@ namespace Vlc.DotNet.Wpf.Samples
         private DispatcherTimer _timer;
         private DispatcherTimer _startTimer;
         private WFDBroadcastEventHandler _wfdBroadcastCallback;
-        private WFDBroadcast.WFDBroadcast _wfdBroadcast;
+        private WFDBroadcast _wfdBroadcast;
         private IntPtr _lastSession;
         private RTSPCommunicationEventHandler _rtspCommCallback;
         private RTSPCommunicationEventHandler _udpEventHandler;
         private RTSPCommunicationEventHandler _UIBCEventHandler;
-        private RTSPCommunication.RTSPCommunication _rtspComm;
+        private RTSPCommunication _rtspComm;
 
         public bool PopupFlag = false;
 
@@ -523,7 +519,7 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             if (_rtspComm == null)
             {
-                _rtspComm = new RTSPCommunication.RTSPCommunication(_rtspCommCallback);
+                _rtspComm = new RTSPCommunication(_rtspCommCallback);
             }
 
             _rtspComm.StartCommunication(addr, port);
@@ -531,7 +527,7 @@ namespace Vlc.DotNet.Wpf.Samples
 
         private void SetupWFD()
         {
-            _wfdBroadcast = new WFDBroadcast.WFDBroadcast(_wfdBroadcastCallback); _wfdBroadcast.Start();
+            _wfdBroadcast = new WFDBroadcast(_wfdBroadcastCallback); _wfdBroadcast.Start();
         }
 
         private int CallBack1(IntPtr Context, IntPtr ptrNotification, 
@@ -548,7 +544,7 @@ namespace Vlc.DotNet.Wpf.Samples
                     switch (Notification.type)
                     {
                         case MiracastLib.Class1.WFD_DISPLAY_SINK_NOTIFICATION_TYPE.
-                            ProvisionDiscoveryRequestNotification:
+                            ProvisioningRequestNotification:
                             if (ptrNotificationResult != IntPtr.Zero)
                             {
                                 MiracastLib.Class1.WFD_DISPLAY_SINK_NOTIFICATION_RESULT Result =
@@ -556,7 +552,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                     Marshal.PtrToStructure(ptrNotificationResult,
                                     typeof(MiracastLib.Class1.WFD_DISPLAY_SINK_NOTIFICATION_RESULT));
                                 Result.type = MiracastLib.Class1.WFD_DISPLAY_SINK_NOTIFICATION_TYPE.
-                                    ProvisionDiscoveryRequestNotification;
+                                    ProvisioningRequestNotification;
                                 
                                 
                                 // These header values are written before the struct is copied back

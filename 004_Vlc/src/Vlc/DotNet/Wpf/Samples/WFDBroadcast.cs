@@ -262,11 +262,9 @@ namespace Vlc.DotNet.Wpf.Samples
                                     {
                                         var notifyRet = (Class1.WFD_DISPLAY_SINK_NOTIFICATION_RESULT)Marshal.PtrToStructure(ptrNotificationResult, typeof(Class1.WFD_DISPLAY_SINK_NOTIFICATION_RESULT));
 
-                                            // The profile is passed as UTF-16 bytes in unmanaged
-                                            // memory that this code never frees. There is no
-                                            // terminating null unless the string already ends with
-                                            // one.
-                                            var bytes = Encoding.Unicode.GetBytes(profile.Profile);
+                                            // The profile is passed as null-terminated UTF-16 in
+                                            // unmanaged memory that this code never frees.
+                                            var bytes = Encoding.Unicode.GetBytes(profile.Profile + "\0");
                                             notifyRet.ReconnectData.strProfile = System.Runtime.InteropServices.Marshal.AllocHGlobal(bytes.Length);
                                             System.Runtime.InteropServices.Marshal.Copy(bytes, 0, notifyRet.ReconnectData.strProfile, bytes.Length);
 
@@ -303,7 +301,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                     // Stored here and moved into the TriggerRTSP event args by
                                     // NotifySetupRtspCommunication.
                                     _lastSession = notify.ConnectCompleteInfo.hSessionHandle;  // save session
-                                    var str = Marshal.PtrToStringAuto(notify.ConnectCompleteInfo.strProfile);
+                                    var str = Marshal.PtrToStringUni(notify.ConnectCompleteInfo.strProfile);
 
                                     try
                                     {
