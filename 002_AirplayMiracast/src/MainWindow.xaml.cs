@@ -14,6 +14,7 @@ using Microsoft.Win32;
 using System.Threading;
 using System.Diagnostics;
 using System.IO;
+using ZaldaRen.Control;
 
 
 namespace Airplay_Miracast
@@ -84,10 +85,10 @@ namespace Airplay_Miracast
         {
             InitializeComponent();
 
-            WorldMapLib.Controls.Multi_Language.IniInitial();
+            Vlc.DotNet.Wpf.Samples.Multi_Language.IniInitial();
 
             MatrixAdminController.Regist registAdmin = new MatrixAdminController.Regist();
-            registAdmin.RegistFormMessage(OnCustomWinProc);
+            registAdmin.RegistFormMessage(OnCustomWinProc, "AirplayMainControl", "AirplayMainControl");
 
             MSG_MAINCONTROLMIN = RegisterWindowMessage("MinMainCtl");
             MSG_MAINCONTROLAIRSCREEN = RegisterWindowMessage("AirScreenChange");
@@ -222,12 +223,12 @@ namespace Airplay_Miracast
 
         private void SetComponentString()
         {
-            lbAndroidDevice.Content = WorldMapLib.Controls.Multi_Language.Translate("Android Device");
-            lbiOSDevice.Content = WorldMapLib.Controls.Multi_Language.Translate("iOS Device");
-            lbAndroidRecvName.Content = WorldMapLib.Controls.Multi_Language.Translate("Receiver name:");
-            lbiOSRecvName.Content = WorldMapLib.Controls.Multi_Language.Translate("Receiver name:");
-            lbAndroidScreenSize.Content = WorldMapLib.Controls.Multi_Language.Translate("Screen size:");
-            lbiOSScreenSize.Content = WorldMapLib.Controls.Multi_Language.Translate("Screen size:");
+            lbAndroidDevice.Content = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Android Device");
+            lbiOSDevice.Content = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("iOS Device");
+            lbAndroidRecvName.Content = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Receiver name:");
+            lbiOSRecvName.Content = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Receiver name:");
+            lbAndroidScreenSize.Content = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Screen size:");
+            lbiOSScreenSize.Content = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Screen size:");
         }
 
         private void dispatcherTimer_Tick(object sender, EventArgs e)
@@ -273,17 +274,17 @@ namespace Airplay_Miracast
 
         private void AddComponentTooltip()
         {
-            Btn_Min.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("Minimize");
-            Btn_Close.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("Close");
+            Btn_Min.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Minimize");
+            Btn_Close.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Close");
 
-            Btn_Mira_DefaultScreen.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("Default Size");
-            Btn_Mira_FullScreen.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("Full Screen");
-            Btn_Mira_On.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("ON");
-            Btn_Mira_Off.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("OFF");
-            Btn_Air_DefaultScreen.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("Default Size");
-            Btn_Air_FullScreen.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("Full Screen");
-            Btn_Air_On.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("ON");
-            Btn_Air_Off.ToolTip = WorldMapLib.Controls.Multi_Language.Translate("OFF");
+            Btn_Mira_DefaultScreen.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Default Size");
+            Btn_Mira_FullScreen.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Full Screen");
+            Btn_Mira_On.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("ON");
+            Btn_Mira_Off.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("OFF");
+            Btn_Air_DefaultScreen.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Default Size");
+            Btn_Air_FullScreen.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Full Screen");
+            Btn_Air_On.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("ON");
+            Btn_Air_Off.ToolTip = Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("OFF");
         }
 
         /// <summary>
@@ -515,7 +516,7 @@ namespace Airplay_Miracast
                 else
                 {
                     PopupWindow pop = new PopupWindow();
-                    pop.SetPopupMsg(WorldMapLib.Controls.Multi_Language.Translate("Your operating system does not support the function."));
+                    pop.SetPopupMsg(Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Your operating system does not support the function."));
                     pop.ShowDialog();
                 }
             }
@@ -590,7 +591,7 @@ namespace Airplay_Miracast
             if (m_bAirOn == true && CheckBonjourService() == false)
             {
                 PopupWindow pop = new PopupWindow();
-                pop.SetPopupMsg(WorldMapLib.Controls.Multi_Language.Translate("Please install Bonjour Print Service from Apple support site and restart HyStream."));
+                pop.SetPopupMsg(Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Please install Bonjour Print Service from Apple support site and restart HyStream."));
                 pop.ShowDialog();
                 // Handlers are called with null arguments, because they read only fields and never
                 // sender or e.
@@ -704,7 +705,7 @@ namespace Airplay_Miracast
                 else
                 {
                     PopupWindow pop = new PopupWindow();
-                    pop.SetPopupMsg(WorldMapLib.Controls.Multi_Language.Translate("Please install Bonjour Print Service from Apple support site and restart HyStream."));
+                    pop.SetPopupMsg(Vlc.DotNet.Wpf.Samples.Multi_Language.Translate("Please install Bonjour Print Service from Apple support site and restart HyStream."));
                     pop.ShowDialog();
                 }
             }

@@ -34,11 +34,12 @@ namespace MatrixAdminController
         public static extern IntPtr ChangeWindowMessageFilter(uint message, uint dwFlag);
         private MessageReceiver receiver;
 
-        public void RegistFormMessage(EventHandler<MessageEventArgs> WndProcHandler)
+        public void RegistFormMessage(EventHandler<MessageEventArgs> WndProcHandler,
+            string className = MATRIX_CLASS_NAME, string captionName = MATRIX_CAPTION_NAME)
         {
             // Each call creates a new receiver and replaces the one held here. The field keeps it
             // reachable while this object lives.
-            receiver = new MessageReceiver(MATRIX_CLASS_NAME, MATRIX_CAPTION_NAME);
+            receiver = new MessageReceiver(className, captionName);
             receiver.WndProc += WndProcHandler;
         }
         #endregion

@@ -58,6 +58,11 @@ namespace ZaldaRen.Control
             this.Close();
         }
 
+        public void SetPopupMsg(string msg)
+        {
+            TextMain.Text = msg;
+        }
+
         public bool ShowPopupMessageBox()
         {
             // Only Accept sets this to true. Cancel, the timeout or closing the window return

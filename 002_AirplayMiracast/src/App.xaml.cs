@@ -1,0 +1,9 @@
+namespace Airplay_Miracast
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : System.Windows.Application
+    {
+    }
+}
