@@ -178,6 +178,7 @@ namespace Tests
         public void ReconnectAnswersWithTheProfileOfAGroupConnectedBeforeOnly()
         {
             WFDDisplaySinkNotify(ConnectComplete(0), Block(24));
+            Assert.Contains(_events, e => e.WFDEventMsg.StartsWith("0a 1b 2c 3d 4e 5f 00 00 \n09 00 00 00 \n44 49 52 45 43 54 2d 78 79 00 "));
 
             IntPtr unknown = Notification(1, 0x61);
             WriteGroupId(unknown, 88, "DIRECT-zz");

@@ -705,12 +705,13 @@ namespace Vlc.DotNet.Wpf.Samples
                     }
                     PushText(sTmp, WFDBroadcastEventArgs._WFDEventType.Info);
 
-                    // Only the SSID length is set in the structure; the address bytes and SSID
-                    // bytes are logged but not copied into it.
                     item3.SSID.uSSIDLength = (UInt32)bProuct.Length;
 
-                    // fDeleteOld true on freshly allocated, uninitialized memory.
+                    // fDeleteOld true on freshly allocated, uninitialized memory. The address
+                    // goes at byte 0 of the entry and the SSID at byte 12.
                     Marshal.StructureToPtr(item3, _memory + 44 * index, true);
+                    Marshal.Copy(bytes, 0, _memory + 44 * index, bytes.Length);
+                    Marshal.Copy(bProuct, 0, _memory + 44 * index + 12, bProuct.Length);
                     index++;
                 }
 
