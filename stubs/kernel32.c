@@ -98,7 +98,7 @@ static char *find_key(const char *data, const char *section, const char *key,
         if (!in_section)
             continue;
         const char *eq = memchr(l.start, '=', l.end - l.start);
-        if (!same_name(l.start, l.end, "") || eq)
+        if (!same_name(l.start, l.end, ""))
             *section_last = l;
         if (eq && same_name(l.start, eq, key)) {
             *key_line = l;

@@ -1,6 +1,6 @@
 // Stand-in for the VLC player control (Vlc.DotNet.Wpf and Vlc.DotNet.Forms), which no package
-// registry here serves. It plays nothing: it keeps the stream it was told to play, asking for the
-// native library folder first as the player does.
+// registry here serves; a player is not rebuilt. It plays nothing: on the first Play it asks for
+// the native library folder, as the player does.
 using System;
 using System.IO;
 using System.Windows.Controls;
@@ -21,7 +21,6 @@ namespace Vlc.DotNet.Wpf
     public class VlcMediaPlayer
     {
         private DirectoryInfo _libDirectory;
-        private string _playing;
 
         public event EventHandler<Forms.VlcLibDirectoryNeededEventArgs> VlcLibDirectoryNeeded;
 
@@ -33,12 +32,10 @@ namespace Vlc.DotNet.Wpf
                 VlcLibDirectoryNeeded?.Invoke(this, args);
                 _libDirectory = args.VlcLibDirectory;
             }
-            _playing = mrl;
         }
 
         public void Stop()
         {
-            _playing = null;
         }
     }
 
