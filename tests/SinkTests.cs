@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
 using Vlc.DotNet.Wpf.Samples;
 using Xunit;
 using EventType = Vlc.DotNet.Wpf.Samples.WFDBroadcastEventArgs._WFDEventType;
