@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace MatrixAdminController
@@ -43,8 +44,16 @@ namespace MatrixAdminController
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr GetModuleHandle(string lpModuleName);
 
+        private const uint WM_NCDESTROY = 0x0082;
+
         /// <summary>
-        /// Held here so the window procedure stays reachable as long as the window is.
+        /// Receivers whose window exists. Their callers need not keep them, so each is held here
+        /// until its window's last message, WM_NCDESTROY.
+        /// </summary>
+        private static readonly HashSet<MessageReceiver> Alive = new HashSet<MessageReceiver>();
+
+        /// <summary>
+        /// The window class points at this delegate's thunk, which lives as long as the receiver.
         /// </summary>
         private readonly WndProcDelegate _wndProc;
 
@@ -61,6 +70,7 @@ namespace MatrixAdminController
                 lpszClassName = className
             };
             RegisterClassEx(ref windowClass);
+            lock (Alive) Alive.Add(this);
 
             // No WS_VISIBLE and no parent: hidden, yet a top-level window that FindWindow sees.
             CreateWindowEx(0, className, caption, 0, 0, 0, 0, 0, IntPtr.Zero, IntPtr.Zero, windowClass.hInstance, IntPtr.Zero);
@@ -70,6 +80,8 @@ namespace MatrixAdminController
         private IntPtr OnWndProc(IntPtr hWnd, uint msg, UIntPtr wParam, IntPtr lParam)
         {
             WndProc?.Invoke(this, new MessageEventArgs(msg, wParam, lParam));
+            if (msg == WM_NCDESTROY)
+                lock (Alive) Alive.Remove(this);
             return DefWindowProc(hWnd, msg, wParam, lParam);
         }
     }

@@ -83,6 +83,7 @@ namespace Vlc.DotNet.Wpf.Samples
         private uint MSG_MAINCONTROLMIN = RegisterWindowMessage("MinMainCtl");
         private uint MSG_MAINCONTROLMIRASCREEN = RegisterWindowMessage("MiraScreenChange");
         private uint MSG_MAINCONTROLMIRASHOW = RegisterWindowMessage("MiraPlayerShow");
+        private uint MSG_MAINCONTROLMIRACLOSE = RegisterWindowMessage("MiraPlayerClose");
 
         Thread WiFiDirectThread;
 
@@ -961,6 +962,8 @@ namespace Vlc.DotNet.Wpf.Samples
         private void Window_Closed(object sender, EventArgs e)
         {
             MyVlcPlayer.Close();
+            IntPtr stYPBrwserCTL = FindWindow("AirplayMainControl", "AirplayMainControl");
+            PostMessage(stYPBrwserCTL, MSG_MAINCONTROLMIRACLOSE, UIntPtr.Zero, IntPtr.Zero);
         }
 
         private void Window_MouseLeave(object sender, MouseEventArgs e)
