@@ -1,22 +1,18 @@
 /*
  * Stand-in for WiFiDisplay.dll, the Wi-Fi display sink of Windows 8.1, for the programs and tests
- * run here. There is no Wi-Fi display device here: the sink keeps what it is given, and the one
- * extra export, WFDDisplaySinkNotify, lets a test act as the device by handing a notification
- * to the kept callback.
+ * run here. There is no Wi-Fi display device here: the sink keeps the callback it is given, and
+ * the one extra export, WFDDisplaySinkNotify, lets a test act as the device by handing a
+ * notification to the kept callback.
  */
 #include <stdint.h>
-#include <stdlib.h>
-#include <string.h>
+#include <stddef.h>
 
 #define ERROR_INVALID_STATE 5023
-#define GROUP_ID_SIZE 44
 
 typedef uint32_t (*sink_callback)(void *context, void *notification, void *result);
 
 static sink_callback kept_callback;
 static void *kept_context;
-static unsigned char *persisted_group_ids;
-static uint32_t persisted_group_count;
 
 uint32_t WFDDisplaySinkStart(uint16_t category, uint16_t subcategory, int32_t flag, void *context,
                              sink_callback callback)
@@ -44,10 +40,8 @@ uint32_t WFDDisplaySinkCloseSession(void *session)
 
 uint32_t WFDDisplaySinkSetPersistedGroupIDList(uint32_t count, const void *group_ids)
 {
-    free(persisted_group_ids);
-    persisted_group_ids = malloc(count * GROUP_ID_SIZE);
-    memcpy(persisted_group_ids, group_ids, count * GROUP_ID_SIZE);
-    persisted_group_count = count;
+    /* No device here reconnects, so the list has no one to serve. */
+    (void)count, (void)group_ids;
     return 0;
 }
 
