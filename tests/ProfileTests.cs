@@ -9,7 +9,7 @@ namespace Tests
             "<WFDProfile><groupID><deviceAddress>" + address + "</deviceAddress><SSID>DIRECT-xy</SSID></groupID></WFDProfile>";
 
         [Fact]
-        public void AProfileIsValidWithAnAddressOfSixParts()
+        public void AProfileTakesTheFirstGroupIdWithASsidAndAnAddressOfSixParts()
         {
             var valid = new WFDBroadcastProfile(Profile("0a:1b:2c:3d:4e:5f"));
             Assert.True(valid.Valid);
@@ -17,6 +17,12 @@ namespace Tests
             Assert.Equal("DIRECT-xy", valid.SSID);
 
             Assert.False(new WFDBroadcastProfile(Profile("0a:1b:2c:3d:4e")).Valid);
+
+            var afterIncomplete = new WFDBroadcastProfile("<WFDProfile><groupID><SSID>DIRECT-zz</SSID></groupID>" +
+                "<groupID><deviceAddress>0a:1b:2c:3d:4e:60</deviceAddress></groupID>" +
+                "<groupID><deviceAddress>0a:1b:2c:3d:4e:5f</deviceAddress><SSID>DIRECT-xy</SSID></groupID></WFDProfile>");
+            Assert.True(afterIncomplete.Valid);
+            Assert.Equal("0a:1b:2c:3d:4e:5f", afterIncomplete.DeviceAddress);
         }
     }
 }

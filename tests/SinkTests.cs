@@ -95,8 +95,15 @@ namespace Tests
         [Theory]
         [InlineData(0x0008 | 0x0080, 0x0008)]
         [InlineData(0x0080, 0x0080)]
+        [InlineData(0x0100, 0x0100)]
+        [InlineData(0x0008 | 0x0100, 0x0008)]
         public void ProvisioningAnswersWithTheChosenMethod(int offered, int chosen)
         {
+            _onEvent = args =>
+            {
+                if (args.WFDEventType == EventType.ShowKeypad)
+                    _sink.PassForKeypad = "1234";
+            };
             IntPtr notification = Notification(0, 0x42);
             Marshal.WriteInt32(notification, 88, offered);
             IntPtr result = Block(24);
@@ -106,10 +113,16 @@ namespace Tests
             Assert.Contains(EventType.Provision, Raised);
             Assert.Equal(new byte[] { 1, 1, 24, 0, 0, 0, 0, 0 }, Read(result, 0, 8));
             Assert.Equal(chosen, Marshal.ReadInt32(result, 8));
+            Assert.Equal(chosen == 0x0100, Raised.Contains(EventType.ShowKeypad));
             if (chosen == 0x0008)
             {
                 Assert.Equal(8, Marshal.ReadInt32(result, 12));
                 Assert.Equal("00000000", Encoding.ASCII.GetString(Read(result, 16, 8)));
+            }
+            if (chosen == 0x0100)
+            {
+                Assert.Equal(4, Marshal.ReadInt32(result, 12));
+                Assert.Equal("1234", Encoding.ASCII.GetString(Read(result, 16, 4)));
             }
         }
 
@@ -144,7 +157,9 @@ namespace Tests
             Assert.Equal(port, trigger.RtspPort);
             using (var source = new RtspSource(listener.AcceptTcpClient()))
             {
-                source.Send("OPTIONS * RTSP/1.0\r\nCSeq: 1\r\nRequire: org.wfa.wfd1.0\r\n\r\n");
+                source.Send("OPTIONS * RTSP/1.0\r\nCS");
+                System.Threading.Thread.Sleep(200);
+                source.Send("eq: 1\r\nRequire: org.wfa.wfd1.0\r\n\r\n");
                 source.WaitFor("OPTIONS * RTSP/1.0\r\nCSeq: 1");
                 Assert.Contains("RTSP/1.0 200 OK\r\nCSeq: 1\r\nPublic: org.wfa.wfd1.0", source.Received);
                 source.Send("RTSP/1.0 200 OK\r\nCSeq: 1\r\nPublic: org.wfa.wfd1.0, GET_PARAMETER, SET_PARAMETER\r\n\r\n");
@@ -152,7 +167,7 @@ namespace Tests
                     "Content-Length: 22\r\n\r\nwfd_client_rtp_ports\r\n");
                 source.WaitFor("RTSP/1.0 200 OK\r\nCSeq: 2\r\n");
                 source.Send("SET_PARAMETER rtsp://localhost/wfd1.0 RTSP/1.0\r\nCSeq: 3\r\nContent-Type: text/parameters\r\n" +
-                    "Content-Length: 40\r\n\r\nwfd_client_rtp_ports: RTP/AVP/UDP;unicast\r\n");
+                    "Content-Length: 43\r\n\r\nwfd_client_rtp_ports: RTP/AVP/UDP;unicast\r\n");
                 source.WaitFor("RTSP/1.0 200 OK\r\nCSeq: 3\r\n");
                 source.Send("SET_PARAMETER rtsp://localhost/wfd1.0 RTSP/1.0\r\nCSeq: 4\r\nContent-Type: text/parameters\r\n" +
                     "Content-Length: 27\r\n\r\nwfd_trigger_method: SETUP\r\n");
@@ -163,6 +178,10 @@ namespace Tests
                     "Transport: RTP/AVP/UDP;unicast;client_port=" + rtsp._udpPort1 + "\r\n\r\n");
                 source.WaitFor("PLAY rtsp://127.0.0.1/wfd1.0/streamid=0 RTSP/1.0\r\nCSeq: 6\r\nSession: 6B8B4567\r\n\r\n");
             }
+            Assert.True(System.Threading.SpinWait.SpinUntil(() =>
+            {
+                lock (rtspEvents) return rtspEvents.Any(e => e.RTSPEventType == RTSPEventArgs.EventArgsType.TriggerDisconnect);
+            }, 10000), "the source's close was not reported");
             rtsp.StopCommunication();
             listener.Stop();
 

@@ -100,7 +100,7 @@ namespace ZaldaRen.Control
 
                 Microsoft.Win32.RegistryKey MyregKey = Myreg.OpenSubKey(regpath);
 
-                str = MyregKey.GetValue(MiracastStr).ToString();
+                str = MyregKey.GetValue(MiracastStr, "").ToString();
 
                 Myreg.Close();
                 MyregKey.Close();

@@ -234,8 +234,8 @@ namespace Vlc.DotNet.Wpf.Samples
                     // companion window.
                     PostMessage(stYPBrwserCTL, MSG_MAINCONTROLMIRASHOW, UIntPtr.Zero, IntPtr.Zero);
 
-                    // Restores the last saved size mode. This full screen path sizes from the
-                    // primary screen width, whereas FullScreen() uses this.Width.
+                    // Restores the last saved size mode, sized from the primary screen width as
+                    // FullScreen() does.
                     string isFullScreen = GetRegistring("MiracastFullScreen");
                     if (isFullScreen == "true")
                     {
@@ -294,7 +294,7 @@ namespace Vlc.DotNet.Wpf.Samples
 
             RegistryKey RootKey = Microsoft.Win32.Registry.LocalMachine;
             RegistryKey MyReg = RootKey.OpenSubKey(MiracastKeyName);
-            RealMiracastStr = MyReg.GetValue(MiracastStr).ToString();
+            RealMiracastStr = MyReg.GetValue(MiracastStr, "").ToString();
            RootKey.Close(); MyReg.Close();
 
             }catch(Exception e)
@@ -383,10 +383,10 @@ namespace Vlc.DotNet.Wpf.Samples
             
             try
             {
-                // Stop runs in this order: playback, then the broadcaster, then the thread that
-                // created it. If _wfdBroadcast is still null because SetupWFD has not run yet, the
-                // exception skips the Abort, but StartFlag is already back to true.
-                MyVlcPlayer.VlcStop(); _wfdBroadcast.Stop(); WiFiDirectThread.Abort();
+                // Stop first waits for SetupWFD to finish, so the broadcaster it starts exists,
+                // then runs in this order: playback, then the broadcaster, then the thread that
+                // created it.
+                WiFiDirectThread.Join(); MyVlcPlayer.VlcStop(); _wfdBroadcast.Stop(); WiFiDirectThread.Abort();
                 
             }
             catch (Exception e)
@@ -470,11 +470,11 @@ namespace Vlc.DotNet.Wpf.Samples
 
                     case WFDBroadcastEventArgs._WFDEventType.Provision:
                         OutputDebugString("_WFDEventType.Provision");
-                        PopupFlag = true;
                         // Blocks this callback thread until the UI timer has shown the accept
-                        // popup and called mre.Set(). Because the event is ManualResetEvent and
-                        // never reset, only the first Provision waits; later ones pass straight
-                        // through.
+                        // popup and called mre.Set(). The event is reset first, so every
+                        // Provision waits for its own answer.
+                        mre.Reset();
+                        PopupFlag = true;
                         mre.WaitOne();
                         break;
 
@@ -507,7 +507,7 @@ namespace Vlc.DotNet.Wpf.Samples
             }
             catch(Exception e)
             {
-
+                OutputDebugString(e.ToString());
             }
         }
         #endregion
@@ -845,11 +845,11 @@ namespace Vlc.DotNet.Wpf.Samples
 
             GridBackGround.Visibility = Visibility.Hidden;
             WindowState = System.Windows.WindowState.Maximized;
-            // This reads this.Width, the width that was set before maximizing, so the bars may not
-            // match the maximized size.
-            MainGrid.Width = this.Width;
-            GridHeader.Width = this.Width; GridHeaderForeg.Width = this.Width; ImgHeader.Width = this.Width;
-            GridBottom.Width = this.Width; GridBottomForeg.Width = this.Width; ImgBottom.Width = this.Width;
+            // Maximizing leaves this.Width as it was, so the bars take the primary screen width.
+            double ScreenWidth = System.Windows.SystemParameters.PrimaryScreenWidth;
+            MainGrid.Width = ScreenWidth;
+            GridHeader.Width = ScreenWidth; GridHeaderForeg.Width = ScreenWidth; ImgHeader.Width = ScreenWidth;
+            GridBottom.Width = ScreenWidth; GridBottomForeg.Width = ScreenWidth; ImgBottom.Width = ScreenWidth;
             GridHeader.Margin = new Thickness(0, 0, 0, 0); GridHeaderForeg.Margin = new Thickness(0, 0, 0, 0);
             GridBottom.Margin = new Thickness(0, 0, 0, 0); GridBottomForeg.Margin = new Thickness(0, 0, 0, 0);
 
@@ -889,9 +889,8 @@ namespace Vlc.DotNet.Wpf.Samples
             WindowState = System.Windows.WindowState.Normal;
             MainGrid.Width = this.Width;
             // These are the fixed 800 pixel bar widths and 12 pixel margins from the XAML layout.
-            // ImgBottom's width is not reset here.
             GridHeader.Width = 800; GridHeaderForeg.Width = 800; ImgHeader.Width = 800;
-            GridBottom.Width = 800; GridBottomForeg.Width = 800;
+            GridBottom.Width = 800; GridBottomForeg.Width = 800; ImgBottom.Width = 800;
             GridHeader.Margin = new Thickness(12, 12, 12, 0); GridHeaderForeg.Margin = new Thickness(12, 12, 12, 0);
             GridBottom.Margin = new Thickness(12, 0, 12, 12); GridBottomForeg.Margin = new Thickness(12, 0, 12, 12);
 

@@ -531,17 +531,18 @@ namespace Vlc.DotNet.Wpf.Samples
                     }
                     else
                     {
-                        // Zero bytes means the peer closed the connection. The code still posts
-                        // another receive below, and a receive on a closed socket reports a
-                        // failure through the catch.
+                        // Zero bytes means the peer closed the connection; that is reported
+                        // below and no further receive is posted.
                         int data = client.EndReceive(ar);
                         if (data > 0)
                         {
                             stateObj.SB.Append(Encoding.ASCII.GetString(stateObj.Buffer, 0, data));
-                            // A fresh StateObject is used for every receive, so SB only ever holds
-                            // this one chunk. A message split across two TCP reads is processed as
-                            // two fragments.
-                            this._response = stateObj.SB.ToString();
+                            // The same StateObject serves every receive, so SB keeps a message that
+                            // is split across TCP reads until the rest arrives; only whole messages
+                            // go on to ProcessData0.
+                            int whole = CompleteLength(stateObj.SB.ToString());
+                            this._response = stateObj.SB.ToString(0, whole);
+                            stateObj.SB.Remove(0, whole);
                             PushText("[RECV]", TxtType.SYS);
                             PushText(_response, TxtType.TCP_RECV);
                         }
@@ -558,19 +559,46 @@ namespace Vlc.DotNet.Wpf.Samples
                         {
                             this.ProcessData0();
                         }
+                        if (data == 0)
+                        {
+                            PushText("rtsp disconnected", TxtType.SYS);
+                            NotifyDisconnect();
+                            return;
+                        }
                         // The next receive is posted only after ProcessData0 returns. Replies sent
                         // while handling a message therefore finish before more input is read.
-                        var stateObject = new StateObject();
-                        stateObject.WorkSocket = client;
-
-                        client.BeginReceive(stateObject.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None,
-                                            this.rstpRecvCallback, (Object)stateObject);
+                        client.BeginReceive(stateObj.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None,
+                                            this.rstpRecvCallback, (Object)stateObj);
                     }
                 }
             }
             catch (Exception e)
             {
                 this.PushText(e.ToString(), TxtType.ERROR);
+            }
+        }
+        /// <summary>
+        /// Length of the whole messages at the start of text: each ends after its blank line and
+        /// the Content-Length characters of body that follow it. The rest is a message still
+        /// arriving.
+        /// </summary>
+        private static int CompleteLength(String text)
+        {
+            int end = 0;
+            while (true)
+            {
+                int blank = text.IndexOf("\r\n\r\n", end, StringComparison.Ordinal);
+                if (blank < 0)
+                    return end;
+                UInt16 length = 0;
+                foreach (String line in text.Substring(end, blank - end).Split('\n'))
+                {
+                    if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                        UInt16.TryParse(line.Substring(15), out length);
+                }
+                if (blank + 4 + length > text.Length)
+                    return end;
+                end = blank + 4 + length;
             }
         }
         private void rtspClientCallback(IAsyncResult ar)
@@ -580,6 +608,14 @@ namespace Vlc.DotNet.Wpf.Samples
                 System.Net.Sockets.Socket client = ar.AsyncState as System.Net.Sockets.Socket;
                 if (client != null)
                 {
+                    try
+                    {
+                        client.EndConnect(ar);
+                    }
+                    catch (System.Net.Sockets.SocketException ex)
+                    {
+                        this.PushText(ex.ToString(), TxtType.ERROR);
+                    }
                     if (client.Connected)
                     {
                         System.Net.EndPoint ep = client.RemoteEndPoint;
@@ -613,6 +649,7 @@ namespace Vlc.DotNet.Wpf.Samples
                             PushText("rtsp disconnected", TxtType.SYS);
                             NotifyDisconnect();
                         }
+                        client.Close();
                     }
                 }
             }
@@ -628,6 +665,7 @@ namespace Vlc.DotNet.Wpf.Samples
                 System.Net.Sockets.Socket client = ar.AsyncState as System.Net.Sockets.Socket;
                 if (client != null)
                 {
+                    client.EndSend(ar);
                     int sbuffer = client.SendBufferSize;
                     this.PushText("send ok, sendbuffersize: " + sbuffer.ToString(), TxtType.SYS);
                 }

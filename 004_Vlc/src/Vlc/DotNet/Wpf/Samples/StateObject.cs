@@ -4,8 +4,8 @@ using System.Text;
 namespace Vlc.DotNet.Wpf.Samples
 {
     /// <summary>
-    /// Per-receive context handed to BeginReceive: the buffer for one read, the socket, and text
-    /// gathered from it.
+    /// Receive context handed to BeginReceive for one connection: the buffer for one read, the
+    /// socket, and the text of a message still arriving.
     /// </summary>
     public class StateObject
     {

@@ -215,6 +215,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                             }
                                             PushText("pass: " + sTmp1, WFDBroadcastEventArgs._WFDEventType.Info);
 
+                                            notifyRet.ProvisioningData.uPassKeyLength = (uint)bytes.Length;
                                             Marshal.StructureToPtr(notifyRet, ptrNotificationResult, false);
                                             Marshal.Copy(bytes, 0, ptrNotificationResult + 16, bytes.Length);
 
@@ -290,6 +291,9 @@ namespace Vlc.DotNet.Wpf.Samples
                                 WFDBroadcast.OutputDebugString("ConnectCompleteNotification");
                                 PushText("Callback Notification: connect complete, session: " + notify.ConnectCompleteInfo.hSessionHandle, WFDBroadcastEventArgs._WFDEventType.Info);
                                 
+                                // Stored here and moved into the TriggerRTSP event args by
+                                // NotifySetupRtspCommunication.
+                                _lastSession = notify.ConnectCompleteInfo.hSessionHandle;  // save session
                                 // With no profile, the address and port are still read and
                                 // reported; only the stored profile is skipped.
                                 if (notify.ConnectCompleteInfo.strProfile == IntPtr.Zero)
@@ -298,9 +302,6 @@ namespace Vlc.DotNet.Wpf.Samples
                                 }
                                 else
                                 {
-                                    // Stored here and moved into the TriggerRTSP event args by
-                                    // NotifySetupRtspCommunication.
-                                    _lastSession = notify.ConnectCompleteInfo.hSessionHandle;  // save session
                                     var str = Marshal.PtrToStringUni(notify.ConnectCompleteInfo.strProfile);
 
                                     try
@@ -416,8 +417,8 @@ namespace Vlc.DotNet.Wpf.Samples
 
         /// <summary>
         /// Picks the method to answer with. Order of precedence is push button by default, then
-        /// keypad, then display, which wins whenever the peer offers it, even after a PIN has been
-        /// typed.
+        /// keypad, then display, which wins whenever the peer offers it; the keypad is then not
+        /// shown.
         /// </summary>
         private Class1.DOT11_WPS_CONFIG_METHOD ChooseLocalConfigMethodFromLocalSupported(Class1.DOT11_WPS_CONFIG_METHOD p)
         {
@@ -448,7 +449,7 @@ namespace Vlc.DotNet.Wpf.Samples
                
 
                 ret = Class1.DOT11_WPS_CONFIG_METHOD.DOT11_WPS_CONFIG_METHOD_PUSHBUTTON;
-                if (keyPad)
+                if (keyPad && !display)
                 {
                     ret = Class1.DOT11_WPS_CONFIG_METHOD.DOT11_WPS_CONFIG_METHOD_KEYPAD;
                     PassForKeypad = string.Empty;

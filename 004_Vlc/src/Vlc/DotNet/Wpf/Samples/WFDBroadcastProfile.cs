@@ -41,14 +41,13 @@ namespace Vlc.DotNet.Wpf.Samples
                 xmlDocument.LoadXml(Profile);
                 foreach (XmlNode item in xmlDocument.GetElementsByTagName(key))
                 {
-                    // A groupID without a deviceAddress or SSID child makes the indexer return
-                    // null, so this line throws instead of skipping the element.
-                    var address = item[keyDevAddr].InnerText;
+                    // A groupID without a deviceAddress or SSID child is skipped like an empty one.
+                    var address = item[keyDevAddr]?.InnerText;
                     if (string.IsNullOrEmpty(address))
                     {
                         continue;
                     }
-                    var ssid = item[keySSID].InnerText;
+                    var ssid = item[keySSID]?.InnerText;
                     if (string.IsNullOrEmpty(ssid))
                     {
                         continue;
