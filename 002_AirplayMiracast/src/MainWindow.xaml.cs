@@ -135,6 +135,7 @@ namespace Airplay_Miracast
                 Process testMira = Process.Start(strCheckFile);
                 // 等待當前程序完成
                 testMira.WaitForExit();
+                testMira.Dispose();
 
                 // 在等待8秒內讀取check的結果
                 for (int i=0;i<8;i++)
@@ -295,7 +296,7 @@ namespace Airplay_Miracast
         {
             // MiracastPower
             string strMiracastPower = (string)Registry.GetValue(userRoot, "MiracastPower", "");
-            if (strMiracastPower == null)
+            if (string.IsNullOrEmpty(strMiracastPower))
             {
                 strMiracastPower = "off";
                 Registry.SetValue(userRoot, "MiracastPower", "off");
@@ -598,11 +599,13 @@ namespace Airplay_Miracast
                 Btn_Air_Off_Click(null,null);
             }
 
-            // Without platform support the Miracast panel is hidden and the check program is never
-            // run.
+            // Without platform support the Miracast panel is hidden, Miracast is saved as off and
+            // the check program is never run.
             if (CheckPlatform() == false)
             {
                 ChangeUI2OnlyAirplay();
+                m_bMiraOn = false;
+                SetMiracastPowerStyle();
             }
             else
             {
