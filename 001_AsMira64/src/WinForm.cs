@@ -286,8 +286,8 @@ namespace AsMira64
 
             // The result file sits in the folder of the entry executable.
             m_strResultIniPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) +   "\\result.ini";
-            // Exceptions are only logged. If one is thrown before the write, result.ini keeps
-            // whatever an earlier run left.
+            // An exception is logged and the check counts as failed, so result.ini never keeps
+            // what an earlier run left.
             try
             {
                 CheckOS();
@@ -295,6 +295,7 @@ namespace AsMira64
             catch (Exception)
             {
                 OutputDebugString("(AsMira64) Exception.");
+                WritePrivateProfileString(_SECTION_OS, _KEY_RESULT, "0", m_strResultIniPath);
             }
             Application.Exit();
             // Queues a quit for this thread, so the message loop that Application.Run is about to
