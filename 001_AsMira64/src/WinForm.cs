@@ -107,13 +107,13 @@ namespace AsMira64
             try
             {
                 long iRet;
-                UInt16 wTCPPort = 7;
-                UInt16 wMiracastRTSPPort = 4;
+                UInt16 wDeviceCategory = 7;
+                UInt16 wDeviceSubCategory = 4;
                 bool bDisableAutoChannelSelection = false;
 
                 // WFDDisplaySinkStart実行
                 m_miracastCallback = new MiracastLib.Class1.WFDDisplaySinkStartCallback(CallBack1);
-                iRet = MiracastLib.Class1.WFDDisplaySinkStart(wTCPPort, wMiracastRTSPPort, bDisableAutoChannelSelection, IntPtr.Zero, m_miracastCallback);
+                iRet = MiracastLib.Class1.WFDDisplaySinkStart(wDeviceCategory, wDeviceSubCategory, bDisableAutoChannelSelection, IntPtr.Zero, m_miracastCallback);
                 // Only a return value of exactly 0 counts as a successful start. Any other value
                 // gives false.
                 if (iRet == 0)

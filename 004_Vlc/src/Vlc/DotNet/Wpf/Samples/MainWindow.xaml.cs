@@ -713,13 +713,13 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             try
             {
-                ushort transportPort = 7;
-                ushort control_port = 4;
+                ushort deviceCategory = 7;
+                ushort deviceSubCategory = 4;
                 bool fAutoconnect = false;
                 long ret = WFDDisplaySinkStart(
-                    transportPort, control_port, fAutoconnect,
+                    deviceCategory, deviceSubCategory, fAutoconnect,
                     IntPtr.Zero, _miracastCallback);
-                object[] parameters = { transportPort, control_port,
+                object[] parameters = { deviceCategory, deviceSubCategory,
                         fAutoconnect, ret };
                 // A return of 0 is success. Any other code is only logged, and nothing retries
                 // here.

@@ -585,11 +585,11 @@ namespace Vlc.DotNet.Wpf.Samples
 
                 // These values are passed to the native start call as they are; a return value of
                 // 0 counts as success.
-                UInt16 portNumber = 7;
-                UInt16 dwTimeout = 3;
+                UInt16 deviceCategory = 7;
+                UInt16 deviceSubCategory = 3;
                 bool autoRTP = false;
-                var ret = Class1.WFDDisplaySinkStart(portNumber, dwTimeout, autoRTP, IntPtr.Zero, _miracastCallback);
-                PushText(string.Format("WFDDisplaySinkStart, input: {0}, {1}, {2}, ret: {3}", portNumber, dwTimeout, autoRTP, ret), WFDBroadcastEventArgs._WFDEventType.Info);
+                var ret = Class1.WFDDisplaySinkStart(deviceCategory, deviceSubCategory, autoRTP, IntPtr.Zero, _miracastCallback);
+                PushText(string.Format("WFDDisplaySinkStart, input: {0}, {1}, {2}, ret: {3}", deviceCategory, deviceSubCategory, autoRTP, ret), WFDBroadcastEventArgs._WFDEventType.Info);
                 if (ret == 0)
                 {
                     PushText("", WFDBroadcastEventArgs._WFDEventType.Ready);
