@@ -90,7 +90,7 @@ namespace AsMira64
         /// Ignores every argument and always returns 0, so notifications never change the check
         /// result.
         /// </summary>
-        private int CallBack1(IntPtr Context, IntPtr ptrNotification, IntPtr ptrNotificationResult)
+        private int OnSinkNotification(IntPtr Context, IntPtr ptrNotification, IntPtr ptrNotificationResult)
         {
 
             return 0;
@@ -112,7 +112,7 @@ namespace AsMira64
                 bool bDisableAutoChannelSelection = false;
 
                 // WFDDisplaySinkStart実行
-                m_miracastCallback = new MiracastLib.Class1.WFDDisplaySinkStartCallback(CallBack1);
+                m_miracastCallback = new MiracastLib.Class1.WFDDisplaySinkStartCallback(OnSinkNotification);
                 iRet = MiracastLib.Class1.WFDDisplaySinkStart(wDeviceCategory, wDeviceSubCategory, bDisableAutoChannelSelection, IntPtr.Zero, m_miracastCallback);
                 // Only a return value of exactly 0 counts as a successful start. Any other value
                 // gives false.

@@ -14,7 +14,7 @@ namespace ZaldaRen.Control
     /// </summary>
     public partial class PopupWindow : Window
     {
-        bool PostIf = false;
+        bool m_bAccepted = false;
 
         System.Timers.Timer m_Timer;
 
@@ -67,16 +67,16 @@ namespace ZaldaRen.Control
         {
             // Only Accept sets this to true. Cancel, the timeout or closing the window return
             // false.
-            PostIf = false;
+            m_bAccepted = false;
 
             this.ShowDialog();
 
-            return PostIf;
+            return m_bAccepted;
         }
 
         private void BtnAccept_Click(object sender, RoutedEventArgs e)
         {
-            PostIf = true;
+            m_bAccepted = true;
             this.Close();
         }
     }

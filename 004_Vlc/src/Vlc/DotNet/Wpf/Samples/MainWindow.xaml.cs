@@ -229,10 +229,10 @@ namespace Vlc.DotNet.Wpf.Samples
                 {
                     //顯現影片視窗
                     DisplayFlag = false;
-                    IntPtr stYPBrwserCTL = FindWindow("AirplayMainControl", "AirplayMainControl");
+                    IntPtr hMainControl = FindWindow("AirplayMainControl", "AirplayMainControl");
                     // Posted rather than sent, so that the UI thread does not wait on the
                     // companion window.
-                    PostMessage(stYPBrwserCTL, MSG_MAINCONTROLMIRASHOW, UIntPtr.Zero, IntPtr.Zero);
+                    PostMessage(hMainControl, MSG_MAINCONTROLMIRASHOW, UIntPtr.Zero, IntPtr.Zero);
 
                     // Restores the last saved size mode, sized from the primary screen width as
                     // FullScreen() does.
@@ -531,7 +531,7 @@ namespace Vlc.DotNet.Wpf.Samples
             _wfdBroadcast = new WFDBroadcast(_wfdBroadcastCallback); _wfdBroadcast.Start();
         }
 
-        private int CallBack1(IntPtr Context, IntPtr ptrNotification, 
+        private int OnSinkNotification(IntPtr Context, IntPtr ptrNotification, 
             IntPtr ptrNotificationResult)
         {
             if (ptrNotification != IntPtr.Zero)             
@@ -602,9 +602,9 @@ namespace Vlc.DotNet.Wpf.Samples
                                     Result.ProvisioningData.uPassKeyLength = (uint)8;
 
                                     byte[] PINarr = System.Text.Encoding.ASCII.GetBytes(PIN);
-                                    string szda = "";
-                                    for (int dAV = 0; dAV < PINarr.Length; dAV++)
-                                        szda += String.Format("{0:x2} ", PINarr[dAV]);
+                                    string szPin = "";
+                                    for (int i = 0; i < PINarr.Length; i++)
+                                        szPin += String.Format("{0:x2} ", PINarr[i]);
 
                                     Marshal.StructureToPtr(Result,
                                         ptrNotificationResult, false);
@@ -826,7 +826,7 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             // Screen full
             FullScreen();
-            IntPtr stYPBrwserCTL = FindWindow("AirplayMainControl", "AirplayMainControl");
+            IntPtr hMainControl = FindWindow("AirplayMainControl", "AirplayMainControl");
 
             COPYDATASTRUCT mess;
             mess.cbData = 0;
@@ -835,7 +835,7 @@ namespace Vlc.DotNet.Wpf.Samples
 
             // The companion window is told about the switch with the same message and wParam that
             // OnCustomWinProc reads. If FindWindow finds no window, it returns IntPtr.Zero.
-            MainWindow.SendMessage(stYPBrwserCTL, MSG_MAINCONTROLMIRASCREEN, 1, ref mess);
+            MainWindow.SendMessage(hMainControl, MSG_MAINCONTROLMIRASCREEN, 1, ref mess);
         }
 
         private void FullScreen()
@@ -871,14 +871,14 @@ namespace Vlc.DotNet.Wpf.Samples
             // Screen normal
             NormalScreen();
 
-            IntPtr stYPBrwserCTL = FindWindow("AirplayMainControl", "AirplayMainControl");
+            IntPtr hMainControl = FindWindow("AirplayMainControl", "AirplayMainControl");
 
             COPYDATASTRUCT mess;
             mess.cbData = 0;
             mess.dwData = 0;
             mess.lpData = IntPtr.Zero;
             
-            MainWindow.SendMessage(stYPBrwserCTL, MSG_MAINCONTROLMIRASCREEN, 0, ref mess);
+            MainWindow.SendMessage(hMainControl, MSG_MAINCONTROLMIRASCREEN, 0, ref mess);
 
         }
 
@@ -961,8 +961,8 @@ namespace Vlc.DotNet.Wpf.Samples
         private void Window_Closed(object sender, EventArgs e)
         {
             MyVlcPlayer.Close();
-            IntPtr stYPBrwserCTL = FindWindow("AirplayMainControl", "AirplayMainControl");
-            PostMessage(stYPBrwserCTL, MSG_MAINCONTROLMIRACLOSE, UIntPtr.Zero, IntPtr.Zero);
+            IntPtr hMainControl = FindWindow("AirplayMainControl", "AirplayMainControl");
+            PostMessage(hMainControl, MSG_MAINCONTROLMIRACLOSE, UIntPtr.Zero, IntPtr.Zero);
         }
 
         private void Window_MouseLeave(object sender, MouseEventArgs e)

@@ -83,8 +83,8 @@ namespace Vlc.DotNet.Wpf.Samples
         private System.Net.Sockets.Socket _client = null;
         private Object _lock = new Object();
         /// <summary>
-        /// Prefixes that start a new message in ProcessData0; the order matches the _headers[0..3]
-        /// checks there, so reordering changes which branch fires.
+        /// Prefixes that start a new message in ProcessResponse; the order matches the
+        /// _headers[0..3] checks there, so reordering changes which branch fires.
         /// </summary>
         private String[] _headers = new String[4] { "OPTIONS", "RTSP/", "GET_PARAMETER", "SET_PARAMETER" };
 
@@ -245,9 +245,9 @@ namespace Vlc.DotNet.Wpf.Samples
         }
 
         /// <summary>
-        /// Handles one message already split out by ProcessData0. Input shorter than 10 characters
-        /// is dropped silently, and any exception is reported as ERROR text rather than thrown to
-        /// the receive callback.
+        /// Handles one message already split out by ProcessResponse. Input shorter than 10
+        /// characters is dropped silently, and any exception is reported as ERROR text rather than
+        /// thrown to the receive callback.
         /// </summary>
         private void ProcessData(String strData)
         {
@@ -402,7 +402,7 @@ namespace Vlc.DotNet.Wpf.Samples
         /// message starts at any line beginning with one of the _headers prefixes; the text
         /// gathered so far is closed with a blank line and handed to ProcessData.
         /// </summary>
-        private void ProcessData0()
+        private void ProcessResponse()
         {
             lock (this._lock)
             {
@@ -539,7 +539,7 @@ namespace Vlc.DotNet.Wpf.Samples
                             stateObj.SB.Append(Encoding.ASCII.GetString(stateObj.Buffer, 0, data));
                             // The same StateObject serves every receive, so SB keeps a message that
                             // is split across TCP reads until the rest arrives; only whole messages
-                            // go on to ProcessData0.
+                            // go on to ProcessResponse.
                             int whole = CompleteLength(stateObj.SB.ToString());
                             this._response = stateObj.SB.ToString(0, whole);
                             stateObj.SB.Remove(0, whole);
@@ -557,7 +557,7 @@ namespace Vlc.DotNet.Wpf.Samples
                         }
                         if (!String.IsNullOrEmpty(_response))
                         {
-                            this.ProcessData0();
+                            this.ProcessResponse();
                         }
                         if (data == 0)
                         {
@@ -565,8 +565,8 @@ namespace Vlc.DotNet.Wpf.Samples
                             NotifyDisconnect();
                             return;
                         }
-                        // The next receive is posted only after ProcessData0 returns. Replies sent
-                        // while handling a message therefore finish before more input is read.
+                        // The next receive is posted only after ProcessResponse returns. Replies
+                        // sent while handling a message therefore finish before more input is read.
                         client.BeginReceive(stateObj.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None,
                                             this.rstpRecvCallback, (Object)stateObj);
                     }
@@ -788,8 +788,8 @@ namespace Vlc.DotNet.Wpf.Samples
                     }
                     else
                     {
-                        System.Net.IPEndPoint[] endPoints1 = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners();
-                        if (endPoints1.Any(p => p.Port == _udpPort1))
+                        System.Net.IPEndPoint[] tcpEndPoints = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners();
+                        if (tcpEndPoints.Any(p => p.Port == _udpPort1))
                         {
                             should_retry = true;
                             _udpPort1++;

@@ -61,7 +61,7 @@ namespace Vlc.DotNet.Wpf.Samples
         {
             // The delegate is held in a field so it stays alive while native code may still call
             // it; a temporary delegate could be collected and the callback would then crash.
-            _miracastCallback = new Class1.WFDDisplaySinkStartCallback(CallBack1);
+            _miracastCallback = new Class1.WFDDisplaySinkStartCallback(OnSinkNotification);
             _eventHandler = eventHandler;
             _dicProfile = new Dictionary<Class1.DOT11_WFD_GROUP_ID, WFDBroadcastProfile>();
 
@@ -111,7 +111,7 @@ namespace Vlc.DotNet.Wpf.Samples
         /// while a PIN is typed, and it always returns 0 because exceptions are logged rather than
         /// passed back to native code.
         /// </summary>
-        private int CallBack1(IntPtr Context, IntPtr ptrNotification, IntPtr ptrNotificationResult)
+        private int OnSinkNotification(IntPtr Context, IntPtr ptrNotification, IntPtr ptrNotificationResult)
         {
             if (ptrNotification != IntPtr.Zero)
             {
@@ -172,12 +172,12 @@ namespace Vlc.DotNet.Wpf.Samples
                                         PushText(string.Format("Connecting with display: {0}", pass), WFDBroadcastEventArgs._WFDEventType.Info);
                                         notifyRet.ProvisioningData.uPassKeyLength = (uint)8;
                                         var bytes = Encoding.ASCII.GetBytes(pass);
-                                        var sTmp1 = "";
+                                        var sPass = "";
                                         for (int i = 0; i < bytes.Length; i++)
                                         {
-                                            sTmp1 += string.Format("{0:x2} ", bytes[i]);
+                                            sPass += string.Format("{0:x2} ", bytes[i]);
                                         }
-                                        PushText("pass: " + sTmp1, WFDBroadcastEventArgs._WFDEventType.Info);
+                                        PushText("pass: " + sPass, WFDBroadcastEventArgs._WFDEventType.Info);
 
                                         Marshal.StructureToPtr(notifyRet, ptrNotificationResult, false);
 
@@ -208,12 +208,12 @@ namespace Vlc.DotNet.Wpf.Samples
                                         if (!string.IsNullOrEmpty(PassForKeypad))
                                         {
                                             var bytes = Encoding.ASCII.GetBytes(PassForKeypad);
-                                            var sTmp1 = "";
+                                            var sPass = "";
                                             for (int i = 0; i < bytes.Length; i++)
                                             {
-                                                sTmp1 += string.Format("{0:x2} ", bytes[i]);
+                                                sPass += string.Format("{0:x2} ", bytes[i]);
                                             }
-                                            PushText("pass: " + sTmp1, WFDBroadcastEventArgs._WFDEventType.Info);
+                                            PushText("pass: " + sPass, WFDBroadcastEventArgs._WFDEventType.Info);
 
                                             notifyRet.ProvisioningData.uPassKeyLength = (uint)bytes.Length;
                                             Marshal.StructureToPtr(notifyRet, ptrNotificationResult, false);
@@ -609,7 +609,7 @@ namespace Vlc.DotNet.Wpf.Samples
         /// <summary>
         /// Same as Restart, but without stopping the sink first.
         /// </summary>
-        public void Start2()
+        public void RestartWithoutStop()
         {
             try
             {
@@ -689,9 +689,9 @@ namespace Vlc.DotNet.Wpf.Samples
                     }
 
                     PushText("SSID: " + ssid, WFDBroadcastEventArgs._WFDEventType.Info);
-                    var bProuct = Encoding.ASCII.GetBytes(ssid);
+                    var bSsid = Encoding.ASCII.GetBytes(ssid);
 
-                    var item3 = new Class1.DOT11_WFD_GROUP_ID();
+                    var groupId = new Class1.DOT11_WFD_GROUP_ID();
                     var sTmp = "bDevAddr: ";
                     foreach (var b in bytes)
                     {
@@ -700,19 +700,19 @@ namespace Vlc.DotNet.Wpf.Samples
                     PushText(sTmp, WFDBroadcastEventArgs._WFDEventType.Info);
 
                     sTmp = "bSsid: ";
-                    foreach (var b in bProuct)
+                    foreach (var b in bSsid)
                     {
                         sTmp += string.Format("{0:x2} ", b);
                     }
                     PushText(sTmp, WFDBroadcastEventArgs._WFDEventType.Info);
 
-                    item3.SSID.uSSIDLength = (UInt32)bProuct.Length;
+                    groupId.SSID.uSSIDLength = (UInt32)bSsid.Length;
 
                     // fDeleteOld true on freshly allocated, uninitialized memory. The address
                     // goes at byte 0 of the entry and the SSID at byte 12.
-                    Marshal.StructureToPtr(item3, _memory + 44 * index, true);
+                    Marshal.StructureToPtr(groupId, _memory + 44 * index, true);
                     Marshal.Copy(bytes, 0, _memory + 44 * index, bytes.Length);
-                    Marshal.Copy(bProuct, 0, _memory + 44 * index + 12, bProuct.Length);
+                    Marshal.Copy(bSsid, 0, _memory + 44 * index + 12, bSsid.Length);
                     index++;
                 }
 
