@@ -26,7 +26,7 @@ namespace AsMira64
         private const int _MAXPATH = 260;
 
         // ウィンドウメッセージ : 終了
-        private const uint _WM_QUIT = (UInt32)0x12;
+        private const uint _WM_QUIT = 0x12;
 
         // INI セクション名
         private const string _SECTION_OS = "OS";
@@ -250,12 +250,9 @@ namespace AsMira64
                     strOsName = strOsName + " " + osInfo.ServicePack;
                 }
 
-                bool bWow64;
                 // This reports the OS rather than the process, so a 32-bit process on 64-bit
                 // Windows still gets "64-bit".
-                bWow64 = Environment.Is64BitOperatingSystem;
-
-                if (bWow64)
+                if (Environment.Is64BitOperatingSystem)
                 {
                     strOsName += ", 64-bit";
                 }

@@ -193,7 +193,7 @@ namespace Airplay_Miracast
         private string IniReadValue(string Section, string Key)
         {
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(Section, Key, "", temp, 255, m_IniPath);
+            GetPrivateProfileString(Section, Key, "", temp, 255, m_IniPath);
             return temp.ToString();
         }
 
@@ -906,7 +906,6 @@ namespace Airplay_Miracast
 
         private void OnMiraKeyDown(object sender, KeyEventArgs e)
         {
-            Key key = e.Key;
         }
 
         /// <summary>

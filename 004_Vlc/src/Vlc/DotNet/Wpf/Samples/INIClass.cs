@@ -43,7 +43,7 @@ namespace Vlc.DotNet.Wpf.Samples
             // empty string, because the default passed is empty.
             StringBuilder temp = new StringBuilder(255);
 
-            int s = GetPrivateProfileString(Section, Key, "", temp, 255, path);
+            GetPrivateProfileString(Section, Key, "", temp, 255, path);
 
             return temp.ToString();
         }

@@ -312,7 +312,6 @@ namespace Vlc.DotNet.Wpf.Samples
         /// </summary>
         public void SetRegistring(string MiracastStr, string WriteStr)
         {
-            string RealMiracastStr = "";
             string MiracastKeyName = "SOFTWARE\\Wow6432Node\\BRIVERIA\\HyStream";
 
             try
@@ -586,8 +585,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                     // line. For example, i = 7 ends the first line.
                                     for (int i = 0; i < 3 * 8; i++)
                                     {
-                                        byte b = Marshal.ReadByte(ptrNotificationResult + i);
-                                        szResult += String.Format("{0:x2} ", b);
+                                        szResult += String.Format("{0:x2} ", Marshal.ReadByte(ptrNotificationResult + i));
                                         if (i % 8 == 7) szResult += "\n";
                                     }
 
@@ -599,7 +597,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                 {
                                     OutputDebugString("Connecting with display: \n");
                                     string PIN = "00000000";
-                                    Result.ProvisioningData.uPassKeyLength = (uint)8;
+                                    Result.ProvisioningData.uPassKeyLength = 8;
 
                                     byte[] PINarr = System.Text.Encoding.ASCII.GetBytes(PIN);
                                     string szPin = "";
@@ -618,8 +616,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                     string szResult = "";
                                     for (int i = 0; i < 3 * 8; i++)
                                     {
-                                        byte b = Marshal.ReadByte(ptrNotificationResult + i);
-                                        szResult += String.Format("{0:x2} ", b);
+                                        szResult += String.Format("{0:x2} ", Marshal.ReadByte(ptrNotificationResult + i));
                                         if (i % 8 == 7) szResult += "\n";
                                     }
 
@@ -661,10 +658,10 @@ namespace Vlc.DotNet.Wpf.Samples
                                 // The peer IPv4 address is read byte by byte from a fixed offset
                                 // of 292 into the native notification. This ties the code to that
                                 // native struct layout.
-                                ipbyte[i] = Marshal.ReadByte(ptrNotification, (int)292 + i);
+                                ipbyte[i] = Marshal.ReadByte(ptrNotification, 292 + i);
                                  
                             }
-                                ushort port = (ushort)Notification.ConnectCompleteInfo.uRTSPPort;
+                                ushort port = Notification.ConnectCompleteInfo.uRTSPPort;
                                 IPAddress IP = new IPAddress(ipbyte);
 
                             //處理port和ip
@@ -700,7 +697,7 @@ namespace Vlc.DotNet.Wpf.Samples
 
             // This stops the display sink, then starts it again one _startTimer interval later by
             // way of _startTimer_Tick and Start().
-            long ret = WFDDisplaySinkStop();
+            WFDDisplaySinkStop();
 
             _startTimer.Start();
         }
@@ -719,8 +716,6 @@ namespace Vlc.DotNet.Wpf.Samples
                 long ret = WFDDisplaySinkStart(
                     deviceCategory, deviceSubCategory, fAutoconnect,
                     IntPtr.Zero, _miracastCallback);
-                object[] parameters = { deviceCategory, deviceSubCategory,
-                        fAutoconnect, ret };
                 // A return of 0 is success. Any other code is only logged, and nothing retries
                 // here.
                 if (ret == 0)
@@ -748,24 +743,23 @@ namespace Vlc.DotNet.Wpf.Samples
             ChooseLocalConfigMethodFromLocalSupported(
             MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD p)
         {
-            MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD method =
-                (MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD)0;
+            MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD method = 0;
             try
             {
                 bool bKeypad = false;
                 bool bPushButton = false;
                 bool bPin = false;
-                if (((int)p & (int)MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.
+                if ((p & MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.
                     DOT11_WPS_CONFIG_METHOD_KEYPAD) != 0)
                 {
                     bKeypad = true;
                 }
-                if (((int)p & (int)MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.
+                if ((p & MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.
                     DOT11_WPS_CONFIG_METHOD_PUSHBUTTON) != 0)
                 {
                     bPushButton = true;
                 }
-                if (((int)p & (int)MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.
+                if ((p & MiracastLib.Class1.DOT11_WPS_CONFIG_METHOD.
                     DOT11_WPS_CONFIG_METHOD_DISPLAY) != 0)
                 {
                     bPin = true;

@@ -43,8 +43,7 @@ namespace Vlc.DotNet.Wpf.Samples
             {
                 // Example: 0x409 becomes "409", then is padded to "0409", and the fallback key is
                 // its last two hex digits, "09".
-                int x = GetSystemDefaultLCID();
-                g_szLCID = Convert.ToString(x, 16);
+                g_szLCID = Convert.ToString(GetSystemDefaultLCID(), 16);
                 if (g_szLCID.Length < 4)
                     g_szLCID = "0" + g_szLCID;
                 String szLang = g_szLCID.Substring(2, 2);
@@ -52,12 +51,12 @@ namespace Vlc.DotNet.Wpf.Samples
                 StringBuilder sb = new StringBuilder(255);
                 // The exact LCID key is tried first, then the two-digit key. The entry names a
                 // folder: LangFiles\<name>\<name>.ini.
-                if ( GetPrivateProfileString(_MainSection_, g_szLCID, "", sb, (uint)255, szFileName) != 0)
+                if ( GetPrivateProfileString(_MainSection_, g_szLCID, "", sb, 255, szFileName) != 0)
                 {
                     m_LanguageFile = szLanguagePath + "\\" + sb + "\\" + sb + ".ini";
                     g_szCountryName = sb.ToString();
                 }
-                else if (GetPrivateProfileString(_MainSection_, szLang, "", sb, (uint)255, szFileName) != 0)
+                else if (GetPrivateProfileString(_MainSection_, szLang, "", sb, 255, szFileName) != 0)
                 {
                     m_LanguageFile = szLanguagePath + "\\" + sb + "\\" + sb + ".ini";
                     g_szCountryName = sb.ToString();
@@ -83,7 +82,7 @@ namespace Vlc.DotNet.Wpf.Samples
             StringBuilder sb = new StringBuilder(255);
             // The source text is both key and default, so an untranslated string comes back
             // unchanged. Results are capped at 254 characters.
-            GetPrivateProfileString(_Translations_, szString, szString, sb, (uint)255, m_LanguageFile);
+            GetPrivateProfileString(_Translations_, szString, szString, sb, 255, m_LanguageFile);
             return sb.ToString();
         }
     }

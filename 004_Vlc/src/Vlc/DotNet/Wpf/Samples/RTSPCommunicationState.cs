@@ -503,7 +503,7 @@ namespace Vlc.DotNet.Wpf.Samples
 
                 // The received bytes land in the StateObject's own buffer. Passing _bufferSize as
                 // the length works only while it equals StateObject.BufferSize (both 2048).
-                client.BeginReceive(stateObject.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None, this.rstpRecvCallback, (Object)stateObject);
+                client.BeginReceive(stateObject.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None, this.rstpRecvCallback, stateObject);
             }
             catch (Exception e)
             {
@@ -568,7 +568,7 @@ namespace Vlc.DotNet.Wpf.Samples
                         // The next receive is posted only after ProcessResponse returns. Replies
                         // sent while handling a message therefore finish before more input is read.
                         client.BeginReceive(stateObj.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None,
-                                            this.rstpRecvCallback, (Object)stateObj);
+                                            this.rstpRecvCallback, stateObj);
                     }
                 }
             }
@@ -666,8 +666,7 @@ namespace Vlc.DotNet.Wpf.Samples
                 if (client != null)
                 {
                     client.EndSend(ar);
-                    int sbuffer = client.SendBufferSize;
-                    this.PushText("send ok, sendbuffersize: " + sbuffer.ToString(), TxtType.SYS);
+                    this.PushText("send ok, sendbuffersize: " + client.SendBufferSize.ToString(), TxtType.SYS);
                 }
             }
             catch (Exception e)
@@ -693,7 +692,7 @@ namespace Vlc.DotNet.Wpf.Samples
                     Byte[] bytes = Encoding.ASCII.GetBytes(data);
                     // BeginSend returns before the bytes are written. Two back-to-back Sends (as
                     // in OnOptionCmd) rely on the socket keeping the order of queued sends.
-                    client.BeginSend(bytes, 0, bytes.Length, System.Net.Sockets.SocketFlags.None, this.rtspSendCallback, (Object)client);
+                    client.BeginSend(bytes, 0, bytes.Length, System.Net.Sockets.SocketFlags.None, this.rtspSendCallback, client);
                 }
                 catch (Exception ex)
                 {

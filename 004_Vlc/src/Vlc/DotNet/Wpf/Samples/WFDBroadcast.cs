@@ -153,8 +153,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                         var sB = "";
                                         for (int i = 0; i < 24; i++)
                                         {
-                                            var j = Marshal.ReadByte(ptrNotificationResult + i);
-                                            sB += string.Format("{0:x2} ", j);
+                                            sB += string.Format("{0:x2} ", Marshal.ReadByte(ptrNotificationResult + i));
                                             if (i % 8 == 7)
                                             {
                                                 sB += "\n";
@@ -170,7 +169,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                         // 8 to match.
                                         var pass = "00000000";
                                         PushText(string.Format("Connecting with display: {0}", pass), WFDBroadcastEventArgs._WFDEventType.Info);
-                                        notifyRet.ProvisioningData.uPassKeyLength = (uint)8;
+                                        notifyRet.ProvisioningData.uPassKeyLength = 8;
                                         var bytes = Encoding.ASCII.GetBytes(pass);
                                         var sPass = "";
                                         for (int i = 0; i < bytes.Length; i++)
@@ -189,8 +188,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                         var sB = "";
                                         for (int i = 0; i < 24; i++)
                                         {
-                                            var j = Marshal.ReadByte(ptrNotificationResult + i);
-                                            sB += string.Format("{0:x2} ", j);
+                                            sB += string.Format("{0:x2} ", Marshal.ReadByte(ptrNotificationResult + i));
                                             if (i % 8 == 7)
                                             {
                                                 sB += "\n";
@@ -222,8 +220,7 @@ namespace Vlc.DotNet.Wpf.Samples
                                             var sB = "";
                                             for (int i = 0; i < 24; i++)
                                             {
-                                                var j = Marshal.ReadByte(ptrNotificationResult + i);
-                                                sB += string.Format("{0:x2} ", j);
+                                                sB += string.Format("{0:x2} ", Marshal.ReadByte(ptrNotificationResult + i));
                                                 if (i % 8 == 7)
                                                 {
                                                     sB += "\n";
