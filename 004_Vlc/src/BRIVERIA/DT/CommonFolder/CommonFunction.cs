@@ -22,9 +22,9 @@ namespace BRIVERIA.DT.CommonFolder
         {
             try
             {
-                // 0xffff is HWND_BROADCAST. SendMessage to it blocks until every top-level window
-                // has handled the message.
-                SendMessage((IntPtr)0xffff, msg, wParam, lParam);
+                // SendMessage to HWND_BROADCAST blocks until every top-level window has handled
+                // the message.
+                SendMessage((IntPtr)Constants.HWND_BROADCAST, msg, wParam, lParam);
                 return true;
             }
             catch (Exception)
