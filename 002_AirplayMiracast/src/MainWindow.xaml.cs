@@ -116,9 +116,9 @@ namespace Airplay_Miracast
         /// </summary>
         private void DoCheckMiracast()
         {
-            string strSystemPath = AppDomain.CurrentDomain.BaseDirectory;
-            string strCheckFile = strSystemPath + "AsMiraCheck.exe";
-            string strResult = strSystemPath + "result.ini";
+            string strBasePath = AppDomain.CurrentDomain.BaseDirectory;
+            string strCheckFile = strBasePath + "AsMiraCheck.exe";
+            string strResult = strBasePath + "result.ini";
             m_IniPath = strResult;
 
             if (File.Exists(strCheckFile) == true)

@@ -72,7 +72,7 @@ namespace Vlc.DotNet.Wpf.Samples
         private int _setupCseq = -1;
         private String _session = String.Empty;
         private MiracastState _miraState = MiracastState.INIT;
-        private int _sessionC = 0;
+        private int _sessionCseq = 0;
         private int _lastCSeq = -1;
         private int _retry = 0;
         private Boolean _inited = false;
@@ -347,9 +347,9 @@ namespace Vlc.DotNet.Wpf.Samples
                                 _setupCseq = -1;
                                 NotifyPlay(strData);
                             }
-                            // _sessionC equals _setupCseq here, so the same SETUP reply also
+                            // _sessionCseq equals _setupCseq here, so the same SETUP reply also
                             // yields the session id. PLAY is only sent once that id is non-empty.
-                            if (_miraState == MiracastState.SETUP && cseq == _sessionC)
+                            if (_miraState == MiracastState.SETUP && cseq == _sessionCseq)
                             {
                                 _session = TryParseSession(lines);
                                 if (!String.IsNullOrEmpty(_session))
@@ -384,7 +384,7 @@ namespace Vlc.DotNet.Wpf.Samples
                     // SETUP reuses _lastCSeq without incrementing it first, so _lastCSeq must
                     // already be set by the second SET_PARAMETER; otherwise it is still -1.
                     SendSetupCmd(_lastCSeq);
-                    _sessionC = _lastCSeq;
+                    _sessionCseq = _lastCSeq;
                 }
                 else if (_miraState == MiracastState.SETUP_READY)
                 {
@@ -503,14 +503,14 @@ namespace Vlc.DotNet.Wpf.Samples
 
                 // The received bytes land in the StateObject's own buffer. Passing _bufferSize as
                 // the length works only while it equals StateObject.BufferSize (both 2048).
-                client.BeginReceive(stateObject.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None, this.rstpRecvCallback, stateObject);
+                client.BeginReceive(stateObject.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None, this.rtspRecvCallback, stateObject);
             }
             catch (Exception e)
             {
                 this.PushText(e.ToString(), TxtType.ERROR);
             }
         }
-        private void rstpRecvCallback(IAsyncResult ar)
+        private void rtspRecvCallback(IAsyncResult ar)
         {
             // Once stopping, no further receive is posted, which ends the receive loop.
             if (this._exiting)
@@ -568,7 +568,7 @@ namespace Vlc.DotNet.Wpf.Samples
                         // The next receive is posted only after ProcessResponse returns. Replies
                         // sent while handling a message therefore finish before more input is read.
                         client.BeginReceive(stateObj.Buffer, 0, _bufferSize, System.Net.Sockets.SocketFlags.None,
-                                            this.rstpRecvCallback, stateObj);
+                                            this.rtspRecvCallback, stateObj);
                     }
                 }
             }
